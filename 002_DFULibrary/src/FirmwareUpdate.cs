@@ -332,11 +332,12 @@ namespace DFULibrary
         }
 
         /// <summary>
-        /// thread_dec is already started in the constructor, and a Thread can be started only once.
+        /// thread_dec is already started in the constructor, and a Thread can be started only
+        /// once, so it is started here only when it has not started yet.
         /// </summary>
         public void StartDeviceExistenceChecker()
         {
-            if (thread_dec != null)
+            if (thread_dec != null && (thread_dec.ThreadState & ThreadState.Unstarted) != 0)
                 thread_dec.Start();
         }
 

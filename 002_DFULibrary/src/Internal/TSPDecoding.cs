@@ -90,6 +90,32 @@ internal class TSPDecoding
         pstruct = (T)Marshal.PtrToStructure(pBuff, pstruct.GetType());
         Marshal.FreeHGlobal(pBuff);
     }
+    /// SwVer is the text of abySwVer up to its first NUL.
+    public static unsafe bool ExtractTSPHeaderFromFileData(byte[] FileData, out TSPHeader Header)
+    {
+        Header = null;
+        if (FileData.Length < SIZE_OF_TSP_HEADER)
+            return false;
+        TSPHeaderRaw_ods raw = new TSPHeaderRaw_ods();
+        StructFromBytes(ref raw, FileData, 0);
+        int swVerLength = 0;
+        while (swVerLength < SIZE_OF_TSP_SWVER && raw.abySwVer[swVerLength] != 0)
+            swVerLength++;
+        byte[] userData = new byte[SIZE_OF_TSP_USERDATA];
+        Marshal.Copy((IntPtr)raw.abyUserData, userData, 0, SIZE_OF_TSP_USERDATA);
+        Header = new TSPHeader
+        {
+            MagicWord = raw.dwMagicWord,
+            PkgVer = raw.dwPkgVer,
+            PkgType = raw.dwPkgType,
+            ProductID = raw.dwProductID,
+            SwType = raw.dwSwType,
+            SwVer = System.Text.Encoding.UTF8.GetString(raw.abySwVer, swVerLength),
+            SwSize = raw.dwSwSize,
+            UserData = userData
+        };
+        return true;
+    }
     public static bool VerifyTSPValidity_Step1ContainerType(ref TSPHeader Header)
     {
         if ((Header.MagicWord == CORRECT_MAGICWORD) &&       /// 魔术字：应为0x1605EC71

@@ -559,7 +559,8 @@ namespace DFULibrary
 
                     isDeviceModeChangedBehind_OpenDFULib = wasAppExist;
                     wasAppExist = false;
-                    if (CurrDevExistence.Get() == DevExistence.DoesntExist)
+                    // Until the existence checker has reported a device, nothing is opened.
+                    if (CurrDevExistence.Get() != DevExistence.Exists)
                     {
                         // The state drops to NotFound only when a previously opened device
                         // disappears, so an earlier OpenFailed or comparison result stays visible

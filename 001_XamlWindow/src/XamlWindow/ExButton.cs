@@ -9,6 +9,13 @@ using System.Windows.Shapes;
 
 namespace XamlWindow
 {
+    public enum ExButtonMouseStats
+    {
+        Normal,
+        MouseOver,
+        Pressed
+    }
+
     public class WindowActivationArgs
     {
         public bool WindowActivated;

@@ -5,6 +5,8 @@ using System.Windows.Media;
 
 namespace XamlWindow
 {
+    public delegate void UponIUCCreation(Image img);
+
     public static class IUC
     {
         /// <summary>
@@ -12,16 +14,16 @@ namespace XamlWindow
         /// be on other threads. The container itself is created on the calling thread. NaN sizes
         /// mean automatic sizing.
         /// </summary>
-        public static void CreateFromImageResource(Window ResourceScopeWindow, string ResourceName, out InlineUIContainer OutIUC, double Width = double.NaN, double Height = double.NaN,
-            UponIUCCreation Additional = null)
+        public static void CreateFromImageResource(Window parentWindow, string imageResourceName, out InlineUIContainer iuc, double width = double.NaN, double height = double.NaN,
+            UponIUCCreation Addon = null)
         {
             Image img = null;
             Application.Current.Dispatcher.Invoke(() =>
             {
-                img = new Image { Source = (ImageSource)ResourceScopeWindow.FindResource(ResourceName), Width = Width, Height = Height };
-                Additional?.Invoke(img);
+                img = new Image { Source = (ImageSource)parentWindow.FindResource(imageResourceName), Width = width, Height = height };
+                Addon?.Invoke(img);
             });
-            OutIUC = new InlineUIContainer(img);
+            iuc = new InlineUIContainer(img);
         }
     }
 }

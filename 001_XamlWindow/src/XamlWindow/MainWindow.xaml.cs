@@ -64,6 +64,18 @@ namespace XamlWindow {
             DisabledSayingUpdating,
             EnabledSayingOkOrOverwrite
         }
+        // The four PictoFrame values double as frame numbers 1 to 4 (see bw12_ProgressChanged).
+        private enum Progress {
+            PictoFrame1Assign = 1,
+            PictoFrame2Assign = 2,
+            PictoFrame3Assign = 3,
+            PictoFrame4Assign = 4,
+            StatAssign,
+            GifAnimationStart,
+            GifAnimationEnd,
+            DisableClosing,
+            EnableClosing
+        }
         private enum PFStats {
             NotThereYet,
             Working,
@@ -655,8 +667,8 @@ namespace XamlWindow {
             long CurrTime;
             long TargetLoopSpan = 200;
 
-            FileState BeforeFile = FileState.NotThereYet;
-            DevState BeforeDev = DevState.NotThereYet;
+            FileState BeforeFile = FileState.NotStartedCheckingFile;
+            DevState BeforeDev = DevState.NotCheckingDevice;
 
             bool IsFinishWhile = true;
             // The progress value is cast from the Progress enum and decoded back in
@@ -700,11 +712,11 @@ namespace XamlWindow {
 
                 if (IsFChanged == true || IsDChanged == true) {
                     switch (BeforeFile) {
-                        case FileState.NotThereYet: {
+                        case FileState.NotStartedCheckingFile: {
                             this.bw1.ReportProgress((int) Progress.PictoFrame1Assign, MainWindow.PFStats.NotThereYet);
                             break;
                         }
-                        case FileState.CheckStarted: {
+                        case FileState.Checking: {
                             this.bw1.ReportProgress((int) Progress.PictoFrame1Assign, MainWindow.PFStats.Working);
                             this.bw1.ReportProgress((int) Progress.StatAssign, MainWindow.Status.CheckingFile);
 
@@ -712,7 +724,7 @@ namespace XamlWindow {
 
                             break;
                         }
-                        case FileState.ChechIsGoingToEndWithoutFile: {
+                        case FileState.NotFound: {
                             this.bw1.ReportProgress((int) Progress.PictoFrame1Assign, MainWindow.PFStats.Failed);
                             this.bw1.ReportProgress((int) Progress.StatAssign, MainWindow.Status.ErrorFileNotFound);
                             this.bw1.ReportProgress((int) Progress.GifAnimationEnd, null);
@@ -721,7 +733,7 @@ namespace XamlWindow {
 
                             break;
                         }
-                        case FileState.CheckIsGoingToEndWithWrongFile: {
+                        case FileState.FoundButBad: {
                             this.bw1.ReportProgress((int) Progress.PictoFrame1Assign, MainWindow.PFStats.Failed);
                             this.bw1.ReportProgress((int) Progress.StatAssign, MainWindow.Status.ErrorFileFoundButBad);
                             this.bw1.ReportProgress((int) Progress.GifAnimationEnd, null);
@@ -730,7 +742,7 @@ namespace XamlWindow {
 
                             break;
                         }
-                        case FileState.CheckedGood: {
+                        case FileState.Ok: {
                             this.bw1.ReportProgress((int) Progress.PictoFrame1Assign, MainWindow.PFStats.Complete);
                             break;
                         }
@@ -740,17 +752,17 @@ namespace XamlWindow {
                     }
 
                     switch (BeforeDev) {
-                        case DevState.NotThereYet: {
+                        case DevState.NotCheckingDevice: {
                             this.bw1.ReportProgress((int) Progress.PictoFrame2Assign, MainWindow.PFStats.NotThereYet);
                             this.bw1.ReportProgress((int) Progress.PictoFrame3Assign, MainWindow.PFStats.NotThereYet);
                             break;
                         }
-                        case DevState.DeviceExistenceCheckerStarted:
-                        case DevState.NoTargetError:
-                        case DevState.NoRightTargetError:
-                        case DevState.RightTargetDetected:
-                        case DevState.EnteredDFUModeSuccessfully:
-                        case DevState.TimedOutInProcessOfEnteringDFUMode: {
+                        case DevState.StartedCheckingDevice:
+                        case DevState.NotFound:
+                        case DevState.FoundAndOpening:
+                        case DevState.OpenFailed:
+                        case DevState.FoundAndOpened:
+                        case DevState.SeparationFailed: {
                             this.bw1.ReportProgress((int) Progress.PictoFrame2Assign, MainWindow.PFStats.Working);
                             this.bw1.ReportProgress((int) Progress.PictoFrame3Assign, MainWindow.PFStats.NotThereYet);
 
@@ -760,7 +772,7 @@ namespace XamlWindow {
 
                             break;
                         }
-                        case DevState.TargetDetected: {
+                        case DevState.OkAndNotComparing: {
                             this.bw1.ReportProgress((int) Progress.PictoFrame2Assign, MainWindow.PFStats.Complete);
                             this.bw1.ReportProgress((int) Progress.PictoFrame3Assign, MainWindow.PFStats.NotThereYet);
 
@@ -773,7 +785,7 @@ namespace XamlWindow {
 
                             break;
                         }
-                        case DevState.VersionCompareStarted: {
+                        case DevState.OkAndVersionComparing: {
                             this.bw1.ReportProgress((int) Progress.PictoFrame2Assign, MainWindow.PFStats.Complete);
                             this.bw1.ReportProgress((int) Progress.PictoFrame3Assign, MainWindow.PFStats.Working);
 
@@ -791,12 +803,12 @@ namespace XamlWindow {
                         }
                         // Ending here without progress reports leaves frames 2 and 3 as they were;
                         // the completion handler hides them and shows the failure on frame 4.
-                        case DevState.VersionCompareThreadHasQuitUnexpected: {
+                        case DevState.VersionCompareFailed: {
                             IsFinishWhile = false;
                             e.Result = MainWindow.Status.ErrorCannotVersionCompare;
                             break;
                         }
-                        case DevState.VersionCompareCompletedAndChangesExist: {
+                        case DevState.UpdateNeeded: {
                             this.bw1.ReportProgress((int) Progress.PictoFrame2Assign, MainWindow.PFStats.Complete);
                             this.bw1.ReportProgress((int) Progress.PictoFrame3Assign, MainWindow.PFStats.Complete);
                             this.bw1.ReportProgress((int) Progress.StatAssign, MainWindow.Status.VersionCompareComplete);
@@ -810,8 +822,8 @@ namespace XamlWindow {
 
                             break;
                         }
-                        case DevState.VersionCompareCompletedAndNoChange:
-                        case DevState.VersionCompareCompletedButAFileTimestampsChanged: {
+                        case DevState.AlreadyUpdatedBySameVersion:
+                        case DevState.UpdateNotNeeded: {
                             this.bw1.ReportProgress((int) Progress.PictoFrame2Assign, MainWindow.PFStats.Complete);
                             this.bw1.ReportProgress((int) Progress.PictoFrame3Assign, MainWindow.PFStats.Complete);
                             this.bw1.ReportProgress((int) Progress.StatAssign, MainWindow.Status.VersionCompareComplete);
@@ -912,29 +924,29 @@ namespace XamlWindow {
                 BeforeStat = this.firmwareUpdate.GetUpdateState();
 
                 switch (BeforeStat) {
-                    case UpdateState.UpdateStarted: {
+                    case UpdateState.InProgress: {
                         this.bw2.ReportProgress((int) Progress.PictoFrame4Assign, MainWindow.PFStats.Updating);
                         this.bw2.ReportProgress((int) Progress.StatAssign, MainWindow.Status.UpdateInProcess);
                         break;
                     }
-                    case UpdateState.UpdateEndedSuccessfully: {
+                    case UpdateState.Complete: {
                         IsFinishWhile = false;
                         e.Result = MainWindow.Status.UpdateCompleted;
                         break;
                     }
-                    case UpdateState.UpdateEndedWithFailure: {
+                    case UpdateState.Failed: {
                         string LastReason = this.firmwareUpdate.GetLastErrorReason();
 
                         IsFinishWhile = false;
                         // Only this one library error string is shown as a failure caused by
                         // disconnection; every other failure reason is reported as a general
                         // failure.
-                        e.Result = (LastReason == ErrorStrings.Get(ErrorSource.Firmwareupdater, FirmwareupdaterErrorReason.UpdateFailMaybeBecauseFilechangeBybyteequalityCheck)) ? MainWindow.Status.ErrorUpdateFailedByTargetDisconnection : MainWindow.Status.ErrorUpdateFailedByOtherReasons;
+                        e.Result = (LastReason == ErrorStrings.Get(ErrorSource.FirmwareUpdater, FirmwareupdaterErrorReason.RetryLimitExceeded)) ? MainWindow.Status.ErrorUpdateFailedByTargetDisconnection : MainWindow.Status.ErrorUpdateFailedByOtherReasons;
                         break;
                     }
                     // Waits without reporting until the updater thread started by EnterUpdatePhase
                     // reports progress.
-                    case UpdateState.NotThereYet: {
+                    case UpdateState.NotStartedUpdating: {
                         break;
                     }
                     default: {

@@ -454,6 +454,21 @@ namespace XamlWindow
                 });
             }
         }
+
+        /// <summary>
+        /// The form the About window calls: the text is appended (AddMode true clears first),
+        /// isBold sets the bold first line, isItalic slants what is added, and Addon fills the
+        /// version and progress keys.
+        /// </summary>
+        public static void IntoTextBlock(string encodedString, System.Windows.Controls.TextBlock targetTextBlock, FontFamily fontFamily, double fontSize, Brush fontColor,
+            bool isItalic, bool isBold, FirmwareUpdate Addon, bool? AddMode)
+        {
+            int firstAdded = (AddMode == true) ? 0 : targetTextBlock.Inlines.Count;
+            IntoTextBlock(encodedString, targetTextBlock, fontFamily, fontSize, fontColor, AddMode == true, isBold, Addon);
+            if (isItalic)
+                foreach (Inline inline in System.Linq.Enumerable.Skip(targetTextBlock.Inlines, firstAdded))
+                    inline.FontStyle = FontStyles.Italic;
+        }
     }
     #endregion
 

@@ -225,42 +225,47 @@ uint32_t STDFU_GetStringDescriptor(void **phDevice, uint32_t Index, char *String
     return ret;
 }
 
-/* Block 0 carries commands; data blocks n >= 2 go to pointer + (n - 2) * transfer size. */
+/* Data blocks n >= 2 go to pointer + (n - 2) * transfer size. */
+static uint32_t transfer(void **phDevice, unsigned char *pBuffer, uint32_t nBytes, uint16_t nBlock, int writing)
+{
+    if (!valid(phDevice))
+        return RET_DRIVER_IS_CLOSED;
+    if (nBlock < 2 || nBytes > TRANSFER_SIZE)
+        return RET_BAD_PARAMETER;
+    if (flash_io(address_pointer + (nBlock - 2u) * TRANSFER_SIZE, pBuffer, nBytes, writing) != 0)
+        return writing ? RET_ERROR_WHILE_WRITING : RET_ERROR_WHILE_READING;
+    return RET_NOERROR;
+}
+
+/* Block 0 carries commands: 0x21 sets the address pointer, 0x41 erases a sector, and a
+ * zero-length download leaves DFU mode. */
 uint32_t STDFU_Dnload(void **phDevice, unsigned char *pBuffer, uint32_t nBytes, uint16_t nBlock)
 {
     uint32_t ret = RET_NOERROR;
     pthread_mutex_lock(&lock);
-    if (!valid(phDevice))
-        ret = RET_DRIVER_IS_CLOSED;
-    else if (nBlock == 0 && nBytes == 0) {
+    if (nBlock != 0 || !valid(phDevice))
+        ret = transfer(phDevice, pBuffer, nBytes, nBlock, 1);
+    else if (nBytes == 0) {
         back_at_ms = now_ms() + APP_RUN_MS;
         was_present = 0;
     }
-    else if (nBlock == 0 && nBytes >= 5 && (pBuffer[0] == 0x21 || pBuffer[0] == 0x41)) {
+    else if (nBytes >= 5 && (pBuffer[0] == 0x21 || pBuffer[0] == 0x41)) {
         uint32_t address = pBuffer[1] | pBuffer[2] << 8 | pBuffer[3] << 16 | (uint32_t)pBuffer[4] << 24;
         if (pBuffer[0] == 0x21)
             address_pointer = address;
         else
             erase_sector(address);
     }
-    else if (nBlock < 2 || nBytes > TRANSFER_SIZE)
+    else
         ret = RET_BAD_PARAMETER;
-    else if (flash_io(address_pointer + (nBlock - 2u) * TRANSFER_SIZE, pBuffer, nBytes, 1) != 0)
-        ret = RET_ERROR_WHILE_WRITING;
     pthread_mutex_unlock(&lock);
     return ret;
 }
 
 uint32_t STDFU_Upload(void **phDevice, unsigned char *pBuffer, uint32_t nBytes, uint16_t nBlock)
 {
-    uint32_t ret = RET_NOERROR;
     pthread_mutex_lock(&lock);
-    if (!valid(phDevice))
-        ret = RET_DRIVER_IS_CLOSED;
-    else if (nBlock < 2 || nBytes > TRANSFER_SIZE)
-        ret = RET_BAD_PARAMETER;
-    else if (flash_io(address_pointer + (nBlock - 2u) * TRANSFER_SIZE, pBuffer, nBytes, 0) != 0)
-        ret = RET_ERROR_WHILE_READING;
+    uint32_t ret = transfer(phDevice, pBuffer, nBytes, nBlock, 0);
     pthread_mutex_unlock(&lock);
     return ret;
 }

@@ -251,6 +251,7 @@ namespace DFULibrary
         /// </summary>
         public void SetAddressPointer(IntPtr hDevice, uint SectorStartAddress)
         {
+            uint DFURetCode;
             byte[] bArray = new byte[5];
             bArray[0] = 0x21;
             bArray[1] = (byte)(SectorStartAddress & 0xFF);
@@ -259,7 +260,9 @@ namespace DFULibrary
             bArray[4] = (byte)((SectorStartAddress >> 24) & 0xFF);
 
             WaitUntilIdle(ref hDevice);
-            SafeNativeMethods.STDFU_Dnload(ref hDevice, bArray, 5, 0);
+            DFURetCode = SafeNativeMethods.STDFU_Dnload(ref hDevice, bArray, 5, 0);
+            if (RET_NOERROR != DFURetCode)
+                throw (new Exception("STDFU_Dnload returned 0x" + DFURetCode.ToString("X8")));
             WaitUntilIdle(ref hDevice);
         }
 
@@ -269,6 +272,7 @@ namespace DFULibrary
         /// </summary>
         public void WriteData(IntPtr hDevice, uint Address, byte[] Data, uint DataLength, uint BlockNumber)
         {
+            uint DFURetCode;
             if (DataLength > MaxWriteBlockSize)
             {
                 throw (new Exception("Block size too big (" + DataLength.ToString() + ")"));
@@ -282,12 +286,16 @@ namespace DFULibrary
             WaitUntilIdle(ref hDevice);
             // Data blocks are sent with wire number BlockNumber + 2 because blocks 0 and 1 are
             // used for commands.
-            SafeNativeMethods.STDFU_Dnload(ref hDevice, Data, DataLength, (ushort)(BlockNumber + 2));
-            WaitUntilIdle(ref hDevice);
+            DFURetCode = SafeNativeMethods.STDFU_Dnload(ref hDevice, Data, DataLength, (ushort)(BlockNumber + 2));
+            if (RET_NOERROR != DFURetCode)
+                throw (new Exception("STDFU_Dnload returned 0x" + DFURetCode.ToString("X8")));
+            if (WaitUntilIdle(ref hDevice) == false)
+                throw (new Exception("Device not idle after STDFU_Dnload"));
         }
 
         public void ReadData(IntPtr hDevice, uint Address, ref byte[] Data, uint DataLength, uint BlockNumber)
         {
+            uint DFURetCode;
             // Data must already be allocated to at least DataLength bytes; the native call fills
             // it in place.
             if ((DataLength > MaxWriteBlockSize) || (DataLength > Data.Length))
@@ -301,7 +309,9 @@ namespace DFULibrary
             }
 
             WaitUntilIdle(ref hDevice);
-            SafeNativeMethods.STDFU_Upload(ref hDevice, Data, DataLength, (ushort)(BlockNumber + 2));
+            DFURetCode = SafeNativeMethods.STDFU_Upload(ref hDevice, Data, DataLength, (ushort)(BlockNumber + 2));
+            if (RET_NOERROR != DFURetCode)
+                throw (new Exception("STDFU_Upload returned 0x" + DFURetCode.ToString("X8")));
             WaitUntilIdle(ref hDevice);
         }
 

@@ -590,12 +590,17 @@ namespace DFULibrary
                     }
                     CurrDevState.Set(DevState.FoundAndOpened);
 
+                    // A device opened before it was unplugged has its old handle closed here.
+                    if (gHandle != (IntPtr)Handles.Zero && gHandle != (IntPtr)Handles.Invalid)
+                        dfu.Close(ref gHandle);
                     gHandle = hDevice;
                     gSectors = sectors;
                     // The transfer size comes from this device's functional descriptor and
-                    // replaces the 2048-byte default from the constructor. Any hooks added earlier
-                    // remain attached to the previous instance.
+                    // replaces the 2048-byte default from the constructor. The hooks added so far
+                    // move from the previous instance to the new one.
+                    dfu.Dispose();
                     dfu = new DFU(maxWriteBlockSize);
+                    RecoverHooks();
                     gDetachTimeout = detachTimeout;
                     gWriteSector = writeSector;
                     gSharedSector = sharedSector;
@@ -868,9 +873,12 @@ namespace DFULibrary
                                     && Enumerable.SequenceEqual(sectors, gSectors, msComparer)
                                     && detachTimeout == gDetachTimeout && msComparer.Equals(writeSector, gWriteSector) && msComparer.Equals(sharedSector, gSharedSector))
                                 {
+                                    dfu.Close(ref gHandle);
                                     gHandle = hDevice;
                                     pingSucc = true;
                                 }
+                                else if ((IntPtr)hDevice != (IntPtr)Handles.Zero && (IntPtr)hDevice != (IntPtr)Handles.Invalid)
+                                    dfu.Close(ref hDevice);
                             }
 
                             if (pingSucc == false)
@@ -980,13 +988,21 @@ namespace DFULibrary
             {
                 if (IsAbortingAllThreads.Get() == true)
                     return;
-                CurrUpdateState.Set(UpdateState.Failed);
                 LastErrorReason.Set(ErrorStrings.Get(ErrorSource.FirmwareUpdater, FirmwareupdaterErrorReason.ThreadAbortedUnexpectedly));
+                CurrUpdateState.Set(UpdateState.Failed);
             }
             catch (Exception ex)
             {
-                CurrUpdateState.Set(UpdateState.Failed);
+                // The reason is stored before the state, so a caller that sees Failed reads it.
                 LastErrorReason.Set(ErrorStrings.Get(ErrorSource.FirmwareUpdater, ex.Message));
+                CurrUpdateState.Set(UpdateState.Failed);
+            }
+            finally
+            {
+                // Hooks are suspended while the device applies a chunk, so however the update
+                // ends they are set back, each once.
+                DisableHooks();
+                RecoverHooks();
             }
         }
 
@@ -1368,6 +1384,7 @@ namespace DFULibrary
                 if (StringDesc != null)
                     throw new Exception("Bad String Descriptor");
             }
+            Marshal.FreeHGlobal(pString);
 
             if (WriteSector == null || SharedSector == null)
                 throw new Exception("Cannot Find Specific Target Sectors");

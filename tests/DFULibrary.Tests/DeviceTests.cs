@@ -1,3 +1,4 @@
+using System.Threading;
 using DFULibrary;
 using Xunit;
 
@@ -33,6 +34,25 @@ public class DeviceTests
             FirmwareUpdate firmwareUpdate = Bench.Check();
             Assert.Equal(expected, firmwareUpdate.GetDevState());
             Assert.Equal(userData0 == 0 ? deviceVersion : FirmwareUpdate.UNDECODABLE_VERSION_DISPLAY, firmwareUpdate.GetDeviceVersion());
+            Bench.Close(firmwareUpdate);
+        }
+    }
+
+    [Fact]
+    public void UnpluggingDuringTheComparisonFailsItAndCallsAHookAddedBeforeTheOpen()
+    {
+        using (Bench bench = new Bench(Firmware))
+        {
+            bench.PlugIn();
+            FirmwareUpdate firmwareUpdate = new FirmwareUpdate();
+            int disconnects = 0;
+            firmwareUpdate.AddDisconnectedHook((sender, e) => Interlocked.Increment(ref disconnects));
+            firmwareUpdate.StartFileCheck();
+            firmwareUpdate.StartRightDeviceWaiter();
+            Assert.True(Bench.WaitFor(() => firmwareUpdate.GetDevState() == DevState.OkAndVersionComparing, 15000));
+            bench.Unplug();
+            Assert.True(Bench.WaitFor(() => firmwareUpdate.GetDevState() == DevState.VersionCompareFailed, 5000));
+            Assert.True(disconnects > 0);
             Bench.Close(firmwareUpdate);
         }
     }

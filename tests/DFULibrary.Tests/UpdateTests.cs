@@ -65,6 +65,9 @@ public class UpdateTests
             FirmwareUpdate again = Bench.Check();
             Assert.Equal(DevState.UpdateNeeded, again.GetDevState());
             Assert.Equal(FirmwareUpdate.UNDECODABLE_VERSION_DISPLAY, again.GetDeviceVersion());
+            // An unplugged device cannot be written, and the reset says so.
+            bench.Unplug();
+            Assert.Throws<System.Exception>(() => again.ResetVer());
             Bench.Close(again);
         }
     }

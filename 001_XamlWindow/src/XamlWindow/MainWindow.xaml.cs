@@ -304,6 +304,7 @@ namespace XamlWindow {
             this.TimeoutDoneByHandler = new SharedObj<bool>(false);
 
             if (this.bw1 != null) {
+                this.bw1.CancelAsync();
                 this.bw1.DoWork -= this.bw1_DoWork;
                 this.bw1.ProgressChanged -= bw12_ProgressChanged;
                 this.bw1.RunWorkerCompleted -= this.bw1_RunWorkerCompleted;
@@ -682,7 +683,8 @@ namespace XamlWindow {
 
 
             do {
-                if (this.bw1.CancellationPending == true) {
+                // The sender, not this.bw1, since Try Again replaces this.bw1 with a new worker.
+                if ((sender as System.ComponentModel.BackgroundWorker).CancellationPending == true) {
                     e.Cancel = true;
                     return;
                 }
@@ -845,9 +847,9 @@ namespace XamlWindow {
         private void bw1_RunWorkerCompleted(object sender, System.ComponentModel.RunWorkerCompletedEventArgs e) {
             Gif.EndAndDrawStoppedImage(this, "GifStoppedImageSource", ref this.GifAnimatedImage);
 
-            // A cancelled or faulted check run leaves the pictograms as last reported; only a
-            // normal finish moves to the result or update layout.
-            if (e.Error != null || e.Cancelled == true) {
+            // A cancelled check run leaves the pictograms as last reported; a faulted one is
+            // shown as a failed check that offers Try Again.
+            if (e.Cancelled == true) {
                 return;
             }
 
@@ -856,10 +858,11 @@ namespace XamlWindow {
                 this._PFAssign(2, PFStats.Hidden);
                 this._PFAssign(3, PFStats.Hidden);
 
-                Status result = (Status) e.Result;
+                Status result = (e.Error != null) ? Status.ErrorCannotFindTarget : (Status) e.Result;
                 this._StatAssign(result);
 
                 switch (result) {
+                    case Status.ErrorCannotFindTarget:
                     case Status.ErrorCannotVersionCompare: {
                         this._PFAssign(4, PFStats.VCFailed);
                         this.PhaseTransition(Phase.Result);

@@ -99,10 +99,11 @@ namespace XamlWindow
 
         /// <summary>
         /// Registers at once if the window is loaded, otherwise defers to OnWindowLoaded. Only one
-        /// key and modifier pair is kept per manager.
+        /// key and modifier pair is kept per manager, so a key registered before is unregistered.
         /// </summary>
         public void BookHotKey(uint fsModifiers, uint vk)
         {
+            if (_IsHKSet) { UnregHotKey(); }
             _fsModifiers = fsModifiers;
             _vk = vk;
 

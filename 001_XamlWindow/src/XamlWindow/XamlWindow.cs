@@ -442,9 +442,9 @@ namespace XamlWindow
                         });
                     }
 
-                    // idx2 still refers to the closing "}}" position here only if the link branch
-                    // did not reassign it. Keys without quoted parts leave it unchanged.
-                    workstr = tempstr.Substring(idx2 + WORD_OBJ_ENDER.Length);
+                    // The link branch reuses idx2 for quote positions, so the rest of the line is
+                    // found from the key's length, which ends at the closing "}}".
+                    workstr = tempstr.Substring(key.Length + WORD_OBJ_ENDER.Length);
                 }
                 tb.Inlines.Add(new Run(workstr)
                 {

@@ -143,7 +143,7 @@ namespace DFULibrary
             gFileDirectoryPath = @".\";
             gFileData = null;
             gContents = null;
-            gHandle = (IntPtr)Handles.Zero;
+            gHandle = Handles.Zero;
             gHeader = null;
             gSectors = null;
             gSeparators = null;
@@ -245,7 +245,7 @@ namespace DFULibrary
                 thread_fu.Abort();
 
             // about DFU
-            if ((IntPtr)gHandle != (IntPtr)Handles.Zero && (IntPtr)gHandle != (IntPtr)Handles.Invalid && dfu != null)
+            if (gHandle != Handles.Zero && gHandle != Handles.Invalid && dfu != null)
             {
                 dfu.Abort(ref gHandle);
                 dfu.Close(ref gHandle);
@@ -369,8 +369,8 @@ namespace DFULibrary
         /// </summary>
         public void ResetVer()
         {
-            byte[] myArray = new byte[144];
-            dfu.WriteData(gHandle, WRITE_ADDRESS, myArray, 144, 0);
+            byte[] myArray = new byte[TSPDecoding.SIZE_OF_TSP_HEADER];
+            dfu.WriteData(gHandle, WRITE_ADDRESS, myArray, TSPDecoding.SIZE_OF_TSP_HEADER, 0);
             dfu.Close(ref gHandle);
 
         }
@@ -457,13 +457,13 @@ namespace DFULibrary
                 gContents = new List<TSPContents>();
 
                 // First Validity: containder TSP
-                int iter = 144;
+                int iter = TSPDecoding.SIZE_OF_TSP_HEADER;
                 while (iter < gFileData.Length)
                 {
-                    byte[] splitedData = gFileData.Skip(iter + 0).ToArray();
+                    byte[] splitedData = gFileData.Skip(iter).ToArray();
                     if (TSPDecoding.ExtractTSPHeaderFromFileData(splitedData, out currHeader) == false)
                         throw new Exception("Bad File: package header missing");
-                    int size = 144 + (int)currHeader.SwSize;
+                    int size = TSPDecoding.SIZE_OF_TSP_HEADER + (int)currHeader.SwSize;
                     // Take trims the slice to exactly this package before its signature is
                     // checked. If SwSize overstates what remains, the slice is shorter and the
                     // length check after the loop fails.
@@ -581,7 +581,7 @@ namespace DFULibrary
                     // can say that DFU found
                     CurrDevState.Set(DevState.FoundAndOpening);
                     hDevice = _OpenDFU(out sectors, out maxWriteBlockSize, out detachTimeout, out writeSector, out sharedSector);
-                    if (hDevice == (IntPtr)Handles.Zero || hDevice == (IntPtr)Handles.Invalid)
+                    if (hDevice == Handles.Zero || hDevice == Handles.Invalid)
                     {
                         CurrDevState.Set(DevState.OpenFailed);
                         // wasAppExist stays false here, so an open failure is retried on the next
@@ -591,7 +591,7 @@ namespace DFULibrary
                     CurrDevState.Set(DevState.FoundAndOpened);
 
                     // A device opened before it was unplugged has its old handle closed here.
-                    if (gHandle != (IntPtr)Handles.Zero && gHandle != (IntPtr)Handles.Invalid)
+                    if (gHandle != Handles.Zero && gHandle != Handles.Invalid)
                         dfu.Close(ref gHandle);
                     gHandle = hDevice;
                     gSectors = sectors;
@@ -614,7 +614,7 @@ namespace DFULibrary
 
                     // One chunk must fit the write sector together with the 144-byte top header,
                     // because ChunkInit prepends that header to every chunk.
-                    if (_SeparateContents(gContents, (int)writeSector.dwSectorSize - 144, out List<int> separators) == false)
+                    if (_SeparateContents(gContents, (int)writeSector.dwSectorSize - TSPDecoding.SIZE_OF_TSP_HEADER, out List<int> separators) == false)
                     {
                         CurrDevState.Set(DevState.SeparationFailed);
                         continue;
@@ -692,12 +692,12 @@ namespace DFULibrary
         /// </summary>
         private void _background_FirmwareUpdater(object args)
         {
-            FirmwareUpdateArgs rdwArgs;
+            FirmwareUpdateArgs fuArgs;
             FuState state = FuState.Initial;
             FirmwareupdaterErrorReason errReason = FirmwareupdaterErrorReason.NoError;
 
             uint flags = 0;
-            int temp, lastData_byteLength = -1, trialIdx = 0, progress = 0, progress_prev = 0;
+            int blockLength, lastData_byteLength = -1, trialIdx = 0, progress = 0, progress_prev = 0;
             int chunkIdx = 0, chunkStartIdx = 0, chunkEndIdx = 0;
             int vectorEndIdx, vectorLen = 0;
             byte[] data = null, inData = null, outData = null, headerData = null;
@@ -722,7 +722,7 @@ namespace DFULibrary
             {
                 if (args is FirmwareUpdateArgs == false)
                     throw new Exception(FirmwareupdaterErrorReason.ArgumentException.ToString());
-                rdwArgs = (args as FirmwareUpdateArgs);
+                fuArgs = (args as FirmwareUpdateArgs);
 
                 do
                 {
@@ -731,7 +731,7 @@ namespace DFULibrary
                         case FuState.Initial:
                             {
                                 CurrUpdateState.Set(UpdateState.InProgress);
-                                headerData = gFileData.Take(144).ToArray();
+                                headerData = gFileData.Take(TSPDecoding.SIZE_OF_TSP_HEADER).ToArray();
                                 trialIdx = 0;
                                 state = FuState.TrialInit;
                             }
@@ -768,7 +768,7 @@ namespace DFULibrary
                                 int fullLength = (chunkEndIdx != gContents.Count - 1 ? gContents[chunkEndIdx + 1].StartIdx : gFileData.Length) - startIdx;
                                 data = headerData.Concat(gFileData.Skip(startIdx).Take(fullLength)).ToArray();
                                 if (chunkIdx != gSeparators.Count - 1)
-                                    data[96] = 0xFF;
+                                    data[TSPDecoding.TSP_OFFSET_USERDATA] = 0xFF;
                                 dfu.EraseSector(gHandle, FirmwareUpdate.WRITE_ADDRESS);
                                 Thread.Sleep(200);
                                 // flags is the block number passed to the DFU calls. Writing
@@ -795,20 +795,20 @@ namespace DFULibrary
 
                             // Each write is capped at the transfer size and at the bytes left in
                             // the chunk.
-                            temp = Util.MIN(dfu.MaxWriteBlockSize, data.Length - vectorLen);
-                            outData = data.Skip(vectorLen).Take(temp).ToArray();
+                            blockLength = Util.MIN(dfu.MaxWriteBlockSize, data.Length - vectorLen);
+                            outData = data.Skip(vectorLen).Take(blockLength).ToArray();
 
-                            dfu.WriteData(gHandle, FirmwareUpdate.WRITE_ADDRESS, outData, (uint)temp, flags);
+                            dfu.WriteData(gHandle, FirmwareUpdate.WRITE_ADDRESS, outData, (uint)blockLength, flags);
 
                             // The read buffer is reallocated only when the block length changes,
                             // because ReadData fills it by reference.
-                            if (lastData_byteLength != temp)
+                            if (lastData_byteLength != blockLength)
                             {
-                                inData = new byte[temp];
-                                lastData_byteLength = temp;
+                                inData = new byte[blockLength];
+                                lastData_byteLength = blockLength;
                             }
 
-                            dfu.ReadData(gHandle, FirmwareUpdate.WRITE_ADDRESS, ref inData, (uint)temp, flags);
+                            dfu.ReadData(gHandle, FirmwareUpdate.WRITE_ADDRESS, ref inData, (uint)blockLength, flags);
                             if (outData.SequenceEqual(inData) == false)
                             {
                                 state = FuState.TrialInit;
@@ -825,7 +825,7 @@ namespace DFULibrary
                             else
                             {
                                 flags++;
-                                vectorLen += temp;
+                                vectorLen += blockLength;
                                 CurrProgress.Set(progress_prev + Util.Round(0.8 * (progress - progress_prev) * (vectorLen - dfu.MaxWriteBlockSize) / ((double)data.Length)));
                             }
                             break;
@@ -853,10 +853,10 @@ namespace DFULibrary
                             Thread.Sleep(gDetachTimeout + 3000);
 
                             pingSucc = false;
-                            ping_tickThreshold_forConn = Time.Now_ms() + rdwArgs.ReconnectionTimeoutThreshold;
+                            ping_tickThreshold_forConn = Time.Now_ms() + fuArgs.ReconnectionTimeoutThreshold;
                             ping_lastTick = Time.Now_ms();
                             ping_lastData = 0; // no data available among {1, ..., 100}
-                            ping_tickThreshold_forTimeout = Time.Now_ms() + rdwArgs.ProgressStopTimeoutThreshold;
+                            ping_tickThreshold_forTimeout = Time.Now_ms() + fuArgs.ProgressStopTimeoutThreshold;
                             state = FuState.InternalUpdateWaiting;
                             break;
 
@@ -869,7 +869,7 @@ namespace DFULibrary
                                 // A reconnect counts only when the same single DFU device comes
                                 // back with an identical sector map, detach timeout, write sector
                                 // and shared sector.
-                                if ((IntPtr)hDevice != (IntPtr)Handles.Zero && (IntPtr)hDevice != (IntPtr)Handles.Invalid
+                                if (hDevice != Handles.Zero && hDevice != Handles.Invalid
                                     && Enumerable.SequenceEqual(sectors, gSectors, msComparer)
                                     && detachTimeout == gDetachTimeout && msComparer.Equals(writeSector, gWriteSector) && msComparer.Equals(sharedSector, gSharedSector))
                                 {
@@ -877,7 +877,7 @@ namespace DFULibrary
                                     gHandle = hDevice;
                                     pingSucc = true;
                                 }
-                                else if ((IntPtr)hDevice != (IntPtr)Handles.Zero && (IntPtr)hDevice != (IntPtr)Handles.Invalid)
+                                else if (hDevice != Handles.Zero && hDevice != Handles.Invalid)
                                     dfu.Close(ref hDevice);
                             }
 
@@ -906,7 +906,7 @@ namespace DFULibrary
                             else
                             {
                                 // read count
-                                data = new byte[(int)gSharedSector.dwSectorSize];
+                                data = new byte[gSharedSector.dwSectorSize];
                                 dfu.ReadData(gHandle, FirmwareUpdate.SHAREDMEM_ADDRESS, ref data, gSharedSector.dwSectorSize, 0);
                                 // Byte 0 of shared memory is a signed progress report: 100 or more
                                 // means the chunk was applied, a negative value means the device
@@ -950,7 +950,7 @@ namespace DFULibrary
                                     else if (ping_lastData < ping_inData)
                                     {
                                         ping_lastData = ping_inData;
-                                        ping_tickThreshold_forTimeout = Time.Now_ms() + rdwArgs.ProgressStopTimeoutThreshold;
+                                        ping_tickThreshold_forTimeout = Time.Now_ms() + fuArgs.ProgressStopTimeoutThreshold;
                                     }
                                     else
                                     {
@@ -1055,11 +1055,11 @@ namespace DFULibrary
         {
             uint InterfaceIndex = 0;
             Guid guidInterface = GUID_DFU;
-            IntPtr hInfoSet = (IntPtr)Handles.Invalid;
+            IntPtr hInfoSet = Handles.Invalid;
             DeviceInterfaceData oInterface = new DeviceInterfaceData();
             oInterface.Size = Marshal.SizeOf(oInterface);
             string devicePathName;
-            IntPtr hDevice = (IntPtr)Handles.Zero;
+            IntPtr hDevice = Handles.Zero;
 
             Sectors = null;
             MaxWriteBlockSize = 0;
@@ -1070,16 +1070,16 @@ namespace DFULibrary
             try
             {
                 hInfoSet = SetupDiGetClassDevs(ref guidInterface, null, IntPtr.Zero, DIGCF_PRESENT | DIGCF_DEVICEINTERFACE);
-                if (hInfoSet == (IntPtr)Handles.Invalid)
+                if (hInfoSet == Handles.Invalid)
                     throw new Exception("SetupDiGetClassDevs failed: " + Marshal.GetLastWin32Error());
 
                 InterfaceIndex = 0;
                 while (SetupDiEnumDeviceInterfaces(hInfoSet, 0, ref guidInterface, InterfaceIndex, ref oInterface)) InterfaceIndex++;
 
                 if (InterfaceIndex == 0)
-                    return (IntPtr)Handles.Zero;
+                    return Handles.Zero;
                 else if (1 < InterfaceIndex)
-                    return (IntPtr)Handles.Invalid;
+                    return Handles.Invalid;
 
                 // Re-reads index 0, because the counting loop left oInterface holding the failed
                 // last query.
@@ -1087,20 +1087,18 @@ namespace DFULibrary
 
                 if ((devicePathName = _GetDevicePath(hInfoSet, ref oInterface)) != null)
                 {
-                    // 0x12340000 is the success status returned by every dfu call checked in this
-                    // class.
-                    if (0x12340000u != dfu.Open(devicePathName, out hDevice))
+                    if (DFU.RET_NOERROR != dfu.Open(devicePathName, out hDevice))
                         throw new Exception("STDFU_Open failed: " + Marshal.GetLastWin32Error());
 
                     USB_DeviceDescriptor DeviceDesc = new USB_DeviceDescriptor();
-                    if (0x12340000u != dfu.GetDeviceDescriptor(ref hDevice, ref DeviceDesc))
+                    if (DFU.RET_NOERROR != dfu.GetDeviceDescriptor(ref hDevice, ref DeviceDesc))
                         throw new Exception("STDFU_GetDeviceDescriptor failed: " + Marshal.GetLastWin32Error());
 
                     // Check out functional requirements
 
                     uint pConfNum = 0, pNumInterfaces = 0;
                     DFU_FunctionalDescriptor FuncDesc = new DFU_FunctionalDescriptor();
-                    if (0x12340000u != dfu.GetDFUDescriptor(ref hDevice, ref pConfNum, ref pNumInterfaces, ref FuncDesc))
+                    if (DFU.RET_NOERROR != dfu.GetDFUDescriptor(ref hDevice, ref pConfNum, ref pNumInterfaces, ref FuncDesc))
                         throw new Exception("STDFU_GetDFUDescriptor failed: " + Marshal.GetLastWin32Error());
 
                     MaxWriteBlockSize = FuncDesc.wTransfertSize;
@@ -1123,14 +1121,14 @@ namespace DFULibrary
             }
             catch (Exception ex)
             {
-                if ((IntPtr)Handles.Zero != hDevice && (IntPtr)Handles.Invalid != hDevice && dfu != null)
+                if (Handles.Zero != hDevice && Handles.Invalid != hDevice && dfu != null)
                     dfu.Close(ref hDevice);
-                hDevice = (IntPtr)Handles.Invalid;
+                hDevice = Handles.Invalid;
                 LastOpenDFUErrorReason.Set(ex.Message);
             }
             finally
             {
-                if ((IntPtr)Handles.Zero != hInfoSet && (IntPtr)Handles.Invalid != hInfoSet)
+                if (Handles.Zero != hInfoSet && Handles.Invalid != hInfoSet)
                     SetupDiDestroyDeviceInfoList(hInfoSet);
             }
 
@@ -1155,7 +1153,7 @@ namespace DFULibrary
                 else
                     throw new Exception("Operating system is neither 32 nor 64 bits!");
 
-                if (System.Runtime.InteropServices.Marshal.SizeOf(outIfDetail) < regSize)
+                if (Marshal.SizeOf(outIfDetail) < regSize)
                     throw new Exception("'DeviceInterfaceDetailData' struct size is too small");
 
                 if (SetupDiGetDeviceInterfaceDetail(hInfoSet, ref refIfData, ref outIfDetail, regSize, ref regSize, IntPtr.Zero))
@@ -1186,9 +1184,9 @@ namespace DFULibrary
                 int len = 0;
                 for (; contentIdx < Contents.Count; contentIdx++)
                 {
-                    // 144 is the per-content header length that precedes SwSize bytes of payload.
-                    // The same constant is used when the contents are walked in _FileCheck.
-                    int thisContentSize = 144 + (int)Contents[contentIdx].Header.SwSize;
+                    // Each content is its header followed by SwSize bytes of payload, as in
+                    // _FileCheck.
+                    int thisContentSize = TSPDecoding.SIZE_OF_TSP_HEADER + (int)Contents[contentIdx].Header.SwSize;
                     // A single content bigger than a chunk can never be placed, so the whole split
                     // fails rather than emitting an oversized chunk.
                     if (thisContentSize > MaxChunkSize)
@@ -1267,18 +1265,18 @@ namespace DFULibrary
 
             WriteSector = null;
             SharedSector = null;
-            if (0x12340000u != (status = dfu.GetDFUDescriptor(ref hDevice, ref pConfNum, ref pNumInterfaces, ref FuncDesc)))
+            if (DFU.RET_NOERROR != (status = dfu.GetDFUDescriptor(ref hDevice, ref pConfNum, ref pNumInterfaces, ref FuncDesc)))
                 throw new Exception("STDFU_GetDFUDescriptor returned " + status.ToString());
 
             for (i = 0; i < pNumInterfaces; i++)
             {
-                if (0x12340000u != (status = dfu.GetInterfaceDescriptor(ref hDevice, 0, pConfNum, i, ref InterfaceDesc)))
+                if (DFU.RET_NOERROR != (status = dfu.GetInterfaceDescriptor(ref hDevice, 0, pConfNum, i, ref InterfaceDesc)))
                     throw new Exception("STDFU_GetInterfaceDescriptor returned " + status.ToString());
 
                 if (InterfaceDesc.iInterface == 0)
                     throw new Exception("STDFU_GetInterfaceDescriptor bad value in iInterface");
 
-                if (0x12340000u != (status = dfu.GetStringDescriptor(ref hDevice, InterfaceDesc.iInterface, pString, 512)))
+                if (DFU.RET_NOERROR != (status = dfu.GetStringDescriptor(ref hDevice, InterfaceDesc.iInterface, pString, 512)))
                     throw new Exception("STDFU_GetStringDescriptor returned " + status.ToString());
 
                 string StringDesc = Marshal.PtrToStringAnsi(pString);

@@ -123,8 +123,8 @@ namespace XamlWindow
         {
             // WindowVisuallyFocused starts as null, so the first call always repaints; after that,
             // a repeated focus event is skipped.
-            bool? valuable = this.WindowVisuallyFocused.Get();
-            if (valuable == true) { return; }
+            bool? visuallyFocused = this.WindowVisuallyFocused.Get();
+            if (visuallyFocused == true) { return; }
 
             DropShadowEffect outerBorderShadowEffect = new DropShadowEffect()
             {
@@ -146,13 +146,13 @@ namespace XamlWindow
             this.TitleTextButton.VisualUpdate(new WindowActivationArgs(true));
             this.InvalidateVisual();
 
-            valuable = true;
-            this.WindowVisuallyFocused.Set(ref valuable);
+            visuallyFocused = true;
+            this.WindowVisuallyFocused.Set(ref visuallyFocused);
         }
         private void AboutWindow_Unfocused(object sender, EventArgs e)
         {
-            bool? valuable = this.WindowVisuallyFocused.Get();
-            if (valuable == false) { return; }
+            bool? visuallyFocused = this.WindowVisuallyFocused.Get();
+            if (visuallyFocused == false) { return; }
 
             DropShadowEffect outerBorderShadowEffect = new DropShadowEffect()
             {
@@ -174,8 +174,8 @@ namespace XamlWindow
             this.TitleTextButton.VisualUpdate(new WindowActivationArgs(false));
             this.InvalidateVisual();
 
-            valuable = false;
-            this.WindowVisuallyFocused.Set(ref valuable);
+            visuallyFocused = false;
+            this.WindowVisuallyFocused.Set(ref visuallyFocused);
         }
 
         //(Initialize the About Text)

@@ -778,7 +778,7 @@ namespace XamlWindow {
                             this.bw1.ReportProgress((int) Progress.PictoFrame2Assign, MainWindow.PFStats.Complete);
                             this.bw1.ReportProgress((int) Progress.PictoFrame3Assign, MainWindow.PFStats.NotThereYet);
 
-                            // TargetDetected is only expected while the file check is still in
+                            // OkAndNotComparing is only expected while the file check is still in
                             // progress; seeing it after the file check has finished is treated as
                             // an inconsistent state and ends the worker with an error.
                             if (IsStillChecking == false) {
@@ -1033,8 +1033,7 @@ namespace XamlWindow {
                     // PictoFrame1Assign through PictoFrame4Assign must keep the numeric values 1
                     // to 4; renumbering the Progress enum would send states to the wrong frame or
                     // hit the PictoFrameNum exception.
-                    int ArgIndex = (int) e.ProgressPercentage;
-                    this._PFAssign(ArgIndex, stat);
+                    this._PFAssign(e.ProgressPercentage, stat);
 
                     break;
                 }
@@ -1093,13 +1092,13 @@ namespace XamlWindow {
             this.LastBw2FailReason.Set(ref failReason);
 
             {
-                DFU pDFUCopy = sender as DFU;
+                DFU senderDFU = sender as DFU;
                 IntPtr handle = e._Obj;
 
                 // The handle is closed only when it is neither zero nor invalid and the sender is
                 // a DFU instance.
-                if (Handles.Zero != handle && Handles.Invalid != handle && pDFUCopy != null) {
-                    pDFUCopy.Close(ref handle);
+                if (Handles.Zero != handle && Handles.Invalid != handle && senderDFU != null) {
+                    senderDFU.Close(ref handle);
                 }
             }
 
@@ -1115,11 +1114,11 @@ namespace XamlWindow {
             this.LastBw2FailReason.Set(ref failReason);
 
             {
-                DFU pDFUCopy = sender as DFU;
+                DFU senderDFU = sender as DFU;
                 IntPtr handle = e._Obj;
 
-                if (Handles.Zero != handle && Handles.Invalid != handle && pDFUCopy != null) {
-                    pDFUCopy.Close(ref handle);
+                if (Handles.Zero != handle && Handles.Invalid != handle && senderDFU != null) {
+                    senderDFU.Close(ref handle);
                 }
             }
 

@@ -151,7 +151,7 @@ namespace XamlWindow
 
                         // A wParam of 1 means activated, and any other value is treated as
                         // deactivated.
-                        if ((IntPtr)wParam == (IntPtr)1) { WindowFocused?.Invoke(this, null); }
+                        if (wParam == (IntPtr)1) { WindowFocused?.Invoke(this, null); }
                         else { WindowUnfocused?.Invoke(this, null); }
                         break;
                     }

@@ -314,14 +314,14 @@ namespace XamlWindow
                     });
 
                     // Process String
-                    String tempstr = workstr.Substring(idx + WORD_OBJ_STARTER.Length);
-                    idx2 = tempstr.IndexOf(WORD_OBJ_ENDER);
+                    String afterStarter = workstr.Substring(idx + WORD_OBJ_STARTER.Length);
+                    idx2 = afterStarter.IndexOf(WORD_OBJ_ENDER);
                     if (idx2 < 0)
                     {
                         // may cause something wrong.
                         throw new Exception("Bad string format of Textlist");
                     }
-                    String key = tempstr.Substring(0, idx2);
+                    String key = afterStarter.Substring(0, idx2);
                     bool isItNotKeyword = true;
 
                     // Link forms: "link:default" uses the site from resources; link:"X" shows and
@@ -334,39 +334,39 @@ namespace XamlWindow
                         String linkPath = "";
                         if (key.Length - WORD_PFX_HYPERLINK.Length >= 2)
                         {
-                            String tempstr2 = key.Substring((WORD_PFX_HYPERLINK.Length+1));
-                            if (tempstr2 == "default")
+                            String linkArgument = key.Substring((WORD_PFX_HYPERLINK.Length+1));
+                            if (linkArgument == "default")
                             {
                                 isItNotKeyword = false;
                                 linkAlias = IxvoTia.Properties.Resources.DefaultWebSiteAlias;
                                 linkPath = IxvoTia.Properties.Resources.DefaultWebSiteUriPath;
                             }
-                            else if (tempstr2.Substring(0, WORD_SUBSTRING_STARTER.Length) == WORD_SUBSTRING_STARTER)
+                            else if (linkArgument.Substring(0, WORD_SUBSTRING_STARTER.Length) == WORD_SUBSTRING_STARTER)
                             {
-                                tempstr2 = tempstr2.Substring(WORD_SUBSTRING_STARTER.Length);
-                                if ((idx2 = tempstr2.IndexOf(WORD_SUBSTRING_ENDER)) >= 0)
+                                linkArgument = linkArgument.Substring(WORD_SUBSTRING_STARTER.Length);
+                                if ((idx2 = linkArgument.IndexOf(WORD_SUBSTRING_ENDER)) >= 0)
                                 {
-                                    String tempstr3 = tempstr2.Substring(0, idx2);
-                                    if (tempstr2.Length == idx2 + WORD_SUBSTRING_ENDER.Length)
+                                    String pathText = linkArgument.Substring(0, idx2);
+                                    if (linkArgument.Length == idx2 + WORD_SUBSTRING_ENDER.Length)
                                     {
                                         isItNotKeyword = false;
-                                        linkAlias = tempstr3;
-                                        linkPath = tempstr3;
+                                        linkAlias = pathText;
+                                        linkPath = pathText;
                                     }
                                     else
                                     {
-                                        tempstr2 = tempstr2.Substring(idx2 + WORD_SUBSTRING_ENDER.Length+1);
-                                        if (tempstr2.Substring(0, WORD_SUBSTRING_STARTER.Length) == WORD_SUBSTRING_STARTER)
+                                        linkArgument = linkArgument.Substring(idx2 + WORD_SUBSTRING_ENDER.Length+1);
+                                        if (linkArgument.Substring(0, WORD_SUBSTRING_STARTER.Length) == WORD_SUBSTRING_STARTER)
                                         {
-                                            tempstr2 = tempstr2.Substring(WORD_SUBSTRING_STARTER.Length);
-                                            if ((idx2 = tempstr2.IndexOf(WORD_SUBSTRING_ENDER)) >= 0)
+                                            linkArgument = linkArgument.Substring(WORD_SUBSTRING_STARTER.Length);
+                                            if ((idx2 = linkArgument.IndexOf(WORD_SUBSTRING_ENDER)) >= 0)
                                             {
-                                                String tempstr4 = tempstr2.Substring(0, idx2);
-                                                if (tempstr2.Length == idx2 + WORD_SUBSTRING_ENDER.Length)
+                                                String aliasText = linkArgument.Substring(0, idx2);
+                                                if (linkArgument.Length == idx2 + WORD_SUBSTRING_ENDER.Length)
                                                 {
                                                     isItNotKeyword = false;
-                                                    linkAlias = tempstr4;
-                                                    linkPath = tempstr3;
+                                                    linkAlias = aliasText;
+                                                    linkPath = pathText;
                                                 }
                                             }
                                         }
@@ -444,7 +444,7 @@ namespace XamlWindow
 
                     // The link branch reuses idx2 for quote positions, so the rest of the line is
                     // found from the key's length, which ends at the closing "}}".
-                    workstr = tempstr.Substring(key.Length + WORD_OBJ_ENDER.Length);
+                    workstr = afterStarter.Substring(key.Length + WORD_OBJ_ENDER.Length);
                 }
                 tb.Inlines.Add(new Run(workstr)
                 {
@@ -555,12 +555,12 @@ namespace XamlWindow
                 }
                 // ERROR_NO_MORE_ITEMS is the normal end of enumeration. The exceptions thrown here
                 // are caught below, so any failure reports false.
-                Int32 lastError2 = Marshal.GetLastWin32Error();
-                if (lastError2 != Win32ErrorCode.NO_ERROR 
-                    && lastError2 != Win32ErrorCode.ERROR_NO_MORE_ITEMS
+                Int32 lastError = Marshal.GetLastWin32Error();
+                if (lastError != Win32ErrorCode.NO_ERROR 
+                    && lastError != Win32ErrorCode.ERROR_NO_MORE_ITEMS
                     )
                 {
-                    if (lastError2 == Win32ErrorCode.ERROR_INVALID_USER_BUFFER)
+                    if (lastError == Win32ErrorCode.ERROR_INVALID_USER_BUFFER)
                     {
                         throw new Exception("Size member of hInfoSet is not set correctly (5 for 32bit or 8 for 64bit)");
                     }

@@ -20,4 +20,4 @@ test: build
 # Updates a blank stand-in device from the sample container.
 example: build
 	: > stubs/bin/example-flash.bin
-	cd 002_DFULibrary/example/sample && STDFU_STUB_FLASH=$(CURDIR)/stubs/bin/example-flash.bin mono ../bin/Debug/net48/DFULibraryExample.exe
+	cd DFULibrary/example/sample && STDFU_STUB_FLASH=$(CURDIR)/stubs/bin/example-flash.bin mono ../bin/Debug/net48/DFULibraryExample.exe

@@ -1,6 +1,6 @@
 /*
  * Stand-in for ST's STDFU.dll and Windows' setupapi.dll, with a simulated device behind them.
- * It is not the real driver: it exports only the calls that 002_DFULibrary makes and answers
+ * It is not the real driver: it exports only the calls that DFULibrary makes and answers
  * them from one simulated STM32-style device in DFU mode (VID 0483, PID DF11).
  *
  * The device is plugged in while the file named by STDFU_STUB_FLASH exists. That file is its

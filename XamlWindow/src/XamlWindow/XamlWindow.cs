@@ -538,7 +538,7 @@ namespace XamlWindow
                         {
                             throw new Exception("OS is neither 32 nor 64 bits!");
                         }
-                        if (Marshal.SizeOf(detail) < (Int64)requiredSize)
+                        if (Marshal.SizeOf(detail) < requiredSize)
                         {
                             throw new Exception("'DeviceInterfaceDetailData' struct size is too small");
                         }
